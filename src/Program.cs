@@ -71,9 +71,9 @@ namespace LauncherWindowsUtils
 
         public delegate void Runnable();
         /// <summary>
-        /// Runs the program hidden and blocks until it exits. Output is redirected but never read,
-        /// so a child that writes a lot can fill the pipe and stall. Start failures are printed,
-        /// not thrown.
+        /// Runs the program hidden and blocks until it exits. Output is redirected and read in the
+        /// background, then dropped, so a child that writes a lot cannot fill the pipe and stall.
+        /// Start failures are printed, not thrown.
         /// </summary>
         public static void SpawnProcess(string fileName, string arguments)
         {
@@ -102,6 +102,8 @@ namespace LauncherWindowsUtils
 
                 // Start the process
                 process.Start();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
 
                 // Wait for process to exit
                 process.WaitForExit();

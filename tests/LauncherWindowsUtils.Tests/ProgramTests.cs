@@ -58,9 +58,10 @@ namespace LauncherWindowsUtils.Tests
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = registryPath;
             using (var process = Process.Start(start))
             {
-                var output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return output;
+                // A program that hangs is stopped, so that its test fails rather than waits forever.
+                if (!process.WaitForExit(30000))
+                    process.Kill();
+                return process.StandardOutput.ReadToEnd();
             }
         }
 
@@ -125,6 +126,13 @@ namespace LauncherWindowsUtils.Tests
         public void CreateShortcutMakesDefaultTargetsShortcutWhateverTheArgumentOrder()
         {
             Run("--createShortcut", "--updaterPath=stubs/Update.sh");
+            Assert.True(File.Exists(Path.Combine(Desktop, "PeldeLorLauncher.lnk")));
+        }
+
+        [Fact]
+        public void CreateShortcutFinishesWhenUpdaterWritesMoreThanAPipeHolds()
+        {
+            Run("--updaterPath=tests/LauncherWindowsUtils.Tests/LoudUpdate.sh", "--createShortcut");
             Assert.True(File.Exists(Path.Combine(Desktop, "PeldeLorLauncher.lnk")));
         }
 
