@@ -168,14 +168,14 @@ namespace LauncherWindowsUtils
                 throw new Exception("UpdaterPath has not been set, cannot create Squirrel Shortcut");
             if (target == null)
                 target = "PeldeLorLauncher.exe";
-            string tmpShortcut = null;
+            string existingShortcut = null;
 
             if (_deleteNewShortcut)
             {
-                tmpShortcut = getMatchingShortcutPath(target);
-                if (tmpShortcut != null)
+                existingShortcut = getMatchingShortcutPath(target);
+                if (existingShortcut != null)
                     Console.WriteLine("Found existing shortcut for " + target +
-                                      ", no need to remove it after recreation (" + tmpShortcut + ")");
+                                      ", no need to remove it after recreation (" + existingShortcut + ")");
                 else
                     Console.WriteLine("Found no existing shortcut for " + target +
                                       ", will delete it after it was created");
@@ -190,7 +190,7 @@ namespace LauncherWindowsUtils
 
             // A shortcut found before creation means the updater reused an existing one, so
             // nothing is deleted.
-            if (!_deleteNewShortcut || tmpShortcut != null) return;
+            if (!_deleteNewShortcut || existingShortcut != null) return;
             var shortcutToDelete = getMatchingShortcutPath(target);
             if (shortcutToDelete == null)
             {
